@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Xml.XPath;
 
 using UnmanagedInspector;
@@ -8,6 +10,28 @@ namespace ClrInspector
 {
     public partial class Dac : IDisposable
     {
+        /// <summary>
+        /// Hands the module's data target for the process to the data access component; a failing
+        /// HRESULT is thrown as its exception.
+        /// </summary>
+        public unsafe Dac(Process process)
+        {
+            LiveCLRDataTarget* target = (LiveCLRDataTarget*)Module1.@new(8);
+            ProcessHandleSlot* slot = (ProcessHandleSlot*)((byte*)target + 4);
+
+            Module1.SetProcessTarget(Module1.AllocateProcessHandle(slot), process);
+            Module1.liveDataTarget = target;
+            try
+            {
+                Marshal.ThrowExceptionForHR(ClrDataProcess.CLRDataCreateInstance(Module1.CastDataTarget((ICLRDataTarget*)target), out Module1.clrDataProcess));
+            }
+            catch
+            {
+                DisposeClrInterfaces();
+                throw;
+            }
+        }
+
         /// <summary>
         /// Returns a new manager each call; snapshots are not shared between calls.
         /// </summary>
@@ -30,6 +54,20 @@ namespace ClrInspector
             if (disposing)
             {
                 DisposeClrInterfaces();
+            }
+        }
+
+        private unsafe void DisposeClrInterfaces()
+        {
+            if (Module1.clrDataProcess != null)
+            {
+                Module1.clrDataProcess.Release();
+                Module1.clrDataProcess = null;
+            }
+            if (Module1.liveDataTarget != null)
+            {
+                Module1.DestroyDataTarget(Module1.liveDataTarget, 1);
+                Module1.liveDataTarget = null;
             }
         }
 

@@ -108,6 +108,13 @@ namespace ClrInspector {
     }
 
     /// <summary>
+    /// The walk status of one frame as the CLR data access reports it.
+    /// </summary>
+    public enum ThreadStackFrameStatus {
+        Ok = 0,
+    }
+
+    /// <summary>
     /// One frame of a thread's stack. A nonzero WaitingOn marks the monitor object this frame is
     /// blocked entering.
     /// </summary>

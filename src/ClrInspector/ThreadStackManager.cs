@@ -74,6 +74,31 @@ namespace ClrInspector
         }
 
         /// <summary>
+        /// Reads the module's data access process: its sync blocks, then each managed thread with
+        /// the blocks it owns before its frames, since AddFrame's recursive-wait filter needs them.
+        /// </summary>
+        internal void CreateThreadStacks()
+        {
+            ThreadStack ts = null;
+            ClrDataProcess process = Module1.clrDataProcess;
+
+            r_SyncBlockManager.r_syncBlocks.AddRange(process.r_syncBlocks);
+
+            foreach (ClrThreadData thread in process.r_threads)
+            {
+                ts = new ThreadStack(thread.r_corThreadId, thread.r_osThreadId, thread.r_domainId, thread.r_domainName);
+                ts.AddOwnedSyncBlocks(r_SyncBlockManager, this);
+                foreach (ThreadStackFrame frame in thread.r_frames)
+                {
+                    ts.AddFrame(frame);
+                }
+                r_ThreadStacks.Add(ts);
+            }
+
+            DetectDeadLocks();
+        }
+
+        /// <summary>
         /// Starts one chain walk from every owned object not already in a reported deadlock.
         /// </summary>
         internal void DetectDeadLocks()

@@ -22,6 +22,50 @@ namespace UnmanagedInspector
 
         private readonly Process _process;
 
+        public ClrWaitSnapshot(Process process)
+        {
+            _process = process;
+        }
+
+        /// <summary>
+        /// The kernel's wait state is read first: the debugger's stacks need its thread id map.
+        /// </summary>
+        public unsafe ThreadStackManager ConstructThreadStacks()
+        {
+            int i;
+            ThreadStackManager tsm = new ThreadStackManager();
+            WaitSnapshot snapshot = default(WaitSnapshot);
+            DebugStackTrace debugStackTrace;
+
+            using (KernelDebugSession kernel = new KernelDebugSession())
+            {
+                try
+                {
+                    kernel.GetWaitSnapshot(_process.Id, &snapshot);
+                }
+                catch (InvalidOperationException e)
+                {
+                    throw new Exception("The kernel's wait state of process " + _process.Id + " cannot be had: " + e.Message, e);
+                }
+                ProcessWaitSnapshot(&snapshot, tsm);
+            }
+
+            using (DebugEngineSession debugger = DebugEngineSession.Attach(_process.Id))
+            {
+                for (i = 0; i < debugger.GetNumberThreads(); ++i)
+                {
+                    debugStackTrace = default(DebugStackTrace);
+                    debugger.GetStackTrace(i, &debugStackTrace);
+                    ProcessDebugStackTrace(&debugStackTrace, tsm);
+                }
+            }
+
+            tsm.JoinWaitState();
+            tsm.DetectDeadlocks();
+
+            return tsm;
+        }
+
         /// <summary>
         /// Copies the snapshot into the manager in order: objects, handles, owned objects, thread
         /// ids, then wait blocks.

@@ -49,8 +49,7 @@ namespace UnmanagedInspector
             r_ownedObjects = new SortedDictionary<long, WaitObject>();
             r_waitBlocks = new SortedDictionary<long, WaitBlock>();
             r_waitDeadLocks = new SortedDictionary<long, WaitDeadLock>();
-            // Nothing in this class sets this flag after construction, so it reads false unless
-            // changed elsewhere.
+            // Set by CalculateDeadLockCandidicy once the thread is seen to be able to wake.
             _excludedFromDeadLockAnalysis = false;
         }
 
@@ -181,6 +180,46 @@ namespace UnmanagedInspector
 
             r_waitDeadLocks[waitBlock.r_address] = waitDeadLock;
         }
+        /// <summary>
+        /// The thread stays a candidate only while it cannot wake: in a WaitAll wait at least one of
+        /// its wait blocks, in a WaitAny wait every one, leads into a cycle not yet excluded. A
+        /// thread that waits on nothing is excluded.
+        /// </summary>
+        internal void CalculateDeadLockCandidicy(ref bool changed)
+        {
+            WaitDeadLock deadLock = null;
+            int blocked = 0;
+            bool waitAll = false;
+            bool candidate;
+
+            foreach (WaitBlock wb in r_waitBlocks.Values)
+            {
+                if (wb.r_waitType == WaitType.WaitAll)
+                {
+                    waitAll = true;
+                }
+                if (r_waitDeadLocks.TryGetValue(wb.r_address, out deadLock) && deadLock._excludedFromDeadLockAnalysis == false)
+                {
+                    ++blocked;
+                }
+            }
+
+            if (waitAll)
+            {
+                candidate = blocked > 0;
+            }
+            else
+            {
+                candidate = blocked > 0 && blocked == r_waitBlocks.Count;
+            }
+
+            if (candidate == false)
+            {
+                _excludedFromDeadLockAnalysis = true;
+                changed = true;
+            }
+        }
+
         internal bool ExcludedFromDeadlockAnalysis
         {
             get

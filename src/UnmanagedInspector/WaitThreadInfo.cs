@@ -360,6 +360,80 @@ namespace UnmanagedInspector
         }
 
         /// <summary>
+        /// Hands the snapshot to the threads: each object its user handle, each owned object to its
+        /// owner, each wait block to its waiting thread; objects with no owner are kept apart.
+        /// </summary>
+        internal void JoinWaitState()
+        {
+            WaitObject waitObject = null;
+            ThreadStack ts = null;
+            Int64 threadId;
+
+            foreach (KeyValuePair<Int64, Int64> handle in r_handleToObjectMap)
+            {
+                if (r_objectMap.TryGetValue(handle.Value, out waitObject))
+                {
+                    waitObject._userHandle = handle.Key;
+                }
+            }
+
+            foreach (KeyValuePair<Int64, Int64> owned in r_ownedObjectToThreadAddressMap)
+            {
+                if (r_threadAddressToIdMap.TryGetValue(owned.Value, out threadId))
+                {
+                    r_ownedObjectToThreadIdMap[owned.Key] = (Int32)threadId;
+                }
+            }
+
+            foreach (KeyValuePair<Int64, Int32> owned in r_ownedObjectToThreadIdMap)
+            {
+                if (r_threadStacks.TryGetValue(owned.Value, out ts) && r_objectMap.TryGetValue(owned.Key, out waitObject))
+                {
+                    ts.AddOwnedObject(waitObject);
+                }
+            }
+
+            foreach (WaitBlock wb in r_waitBlockMap.Values)
+            {
+                if (r_threadAddressToIdMap.TryGetValue(wb.r_threadAddress, out threadId) && r_threadStacks.TryGetValue(threadId, out ts))
+                {
+                    ts.AddWaitBlock(wb);
+                }
+            }
+
+            foreach (WaitObject wo in r_objectMap.Values)
+            {
+                if (r_ownedObjectToThreadIdMap.ContainsKey(wo.r_address) == false)
+                {
+                    r_unOwnedObjects.Add(wo);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Dumps to the console what detection is about to walk.
+        /// </summary>
+        internal void Print()
+        {
+            Int32 owningThreadId;
+
+            foreach (ThreadStack ts in r_threadStacks.Values)
+            {
+                Console.WriteLine("Thread " + ts.r_debugThreadId + " (OS id " + ts.r_osThreadId + ")");
+                foreach (ThreadStackFrame frame in ts.r_frames)
+                {
+                    Console.WriteLine("    " + frame.r_functionName);
+                }
+                foreach (WaitBlock wb in ts.r_waitBlocks.Values)
+                {
+                    r_ownedObjectToThreadIdMap.TryGetValue(wb.r_objectAddress, out owningThreadId);
+                    Console.WriteLine("    wait block 0x" + wb.r_address.ToString("x") + ": thread " + ts.r_osThreadId +
+                                      " waits on 0x" + wb.r_objectAddress.ToString("x") + ", owned by thread " + owningThreadId);
+                }
+            }
+        }
+
+        /// <summary>
         /// Finds wait cycles, marks each thread with the cycles it takes part in, then keeps only
         /// cycles whose threads all stay deadlock candidates.
         /// </summary>
