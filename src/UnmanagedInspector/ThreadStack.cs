@@ -180,6 +180,7 @@ namespace UnmanagedInspector
 
             r_waitDeadLocks[waitBlock.r_address] = waitDeadLock;
         }
+
         /// <summary>
         /// The thread stays a candidate only while it cannot wake: in a WaitAll wait at least one of
         /// its wait blocks, in a WaitAny wait every one, leads into a cycle not yet excluded. A
