@@ -556,7 +556,6 @@ namespace UnmanagedInspector
             Int64 threadAddress;
             Int64 threadId;
             Int32 owningThreadId;
-            Int64 headObject = head.r_object.r_address;
 
             enumerators = new Stack<IEnumerator<WaitBlock>>();
             chain = new Stack<WaitDeadLockItem>();
@@ -600,9 +599,9 @@ namespace UnmanagedInspector
 
                         chain.Push(dli);
 
-                        // Reaching the head object again closes a cycle; the item is popped at
-                        // once so siblings can still be searched.
-                        if (objectAddress == headObject)
+                        // Reaching the head's waiting thread again closes a cycle; the item is
+                        // popped at once so siblings can still be searched.
+                        if (owningThread == head.r_waitingThread)
                         {
                             AddWaitDeadLock(CreateDeadLockFromChain(chain));
                             chain.Pop();

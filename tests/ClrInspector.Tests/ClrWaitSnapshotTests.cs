@@ -31,7 +31,10 @@ namespace ClrInspector.Tests
             UnmanagedInspector.ThreadStackManager tsm = Inspect();
 
             WaitDeadLock deadLock = Assert.Single(tsm.ThreadDeadLocks);
-            Assert.Equal(new Int32[] { 4201, 4202 }, deadLock.Items.Select(i => i.WaitingThread.OsThreadId).Distinct().OrderBy(i => i));
+            Assert.Same(deadLock, Assert.Single(tsm.WaitDeadLocks));
+            Assert.Equal(new Int64[][] { new Int64[] { 4201, 0x8200, 4202 }, new Int64[] { 4202, 0x8100, 4201 } },
+                         deadLock.Items.Select(i => new Int64[] { i.WaitingThread.OsThreadId, i.CurrentObject.Address, i.OwningThread.OsThreadId })
+                                       .OrderBy(i => i[0]));
             WaitDeadLockItem suspect = Assert.Single(Assert.Single(tsm.SuspectWaitBlockChains).Items);
             Assert.Equal(new Int64[] { 4204, 0x8500, 4205 },
                          new Int64[] { suspect.WaitingThread.OsThreadId, suspect.CurrentObject.Address, suspect.OwningThread.OsThreadId });
