@@ -350,9 +350,9 @@ namespace ClrInspector {
             r_SyncBlockObjectsOwned.Add(r_CorThreadId);
 
             foreach (SyncBlock s in sbm.r_syncBlocks) {
-                // Ownership is matched by OS thread id. Free blocks, or blocks with an id of zero,
-                // would match any thread whose OS id is also zero.
-                if (s.r_osThreadId == r_OsThreadId) {
+                // Ownership is matched by OS thread id. A block whose owner id is zero, free or
+                // unowned, belongs to no thread, not to one whose OS id is also zero.
+                if (s.r_osThreadId != 0 && s.r_osThreadId == r_OsThreadId) {
                     r_SyncBlockObjectsOwned.Add(s.r_object);
                     tsm.AddOwnedObject(s.r_object, s.r_objectName, this);
                 }

@@ -121,7 +121,7 @@ namespace ClrInspector
 
         /// <summary>
         /// Follows owner to waited object to that object's owner until the chain returns to the
-        /// head's owned object, repeats an object, or ends with a zero wait.
+        /// head's owned object, repeats an object, or ends with a zero wait or an unowned object.
         /// </summary>
         private void TraverseDeadLockChain(DeadLockItem head)
         {
@@ -173,9 +173,9 @@ namespace ClrInspector
                 }
                 else 
                 {
-                    // A thread waiting on an object nobody owns breaks the snapshot's consistency,
-                    // so the walk aborts instead of guessing.
-                    throw new Exception("How can we wait on " + waiting + " when it is not owned?"); 
+                    // An object that no tracked thread owns leads to no thread, so the chain ends
+                    // here without a cycle, as at a zero wait.
+                    break;
                 }
             }
         }

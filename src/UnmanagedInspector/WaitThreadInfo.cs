@@ -451,8 +451,12 @@ namespace UnmanagedInspector
 
             Print();
 
-            // Cleared first so a second run does not skip objects from an earlier run.
+            // Cleared first so a second run neither skips objects nor repeats cycles from an
+            // earlier run.
             r_processedOwnedObjects.Clear();
+            r_waitDeadLocks.Clear();
+            r_suspectDeadLocks.Clear();
+            r_finalDeadLocks.Clear();
 
             foreach (ThreadStack ts in r_threadStacks.Values)
             {

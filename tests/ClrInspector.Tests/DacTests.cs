@@ -57,11 +57,17 @@ namespace ClrInspector.Tests
         }
 
         [Fact]
+        public void WaitOnAnUnownedObjectEndsItsChainAndOtherCyclesAreStillFound()
+        {
+            ThreadStackManager tsm = Inspect("managed-unowned-wait.xml");
+
+            DeadLock deadLock = Assert.Single(tsm.DeadLocks);
+            Assert.Equal(new UInt32[] { 2, 3 }, deadLock.Items.Select(i => i.Stack.CorThreadId));
+        }
+
+        [Fact]
         public void InconsistentWaitsThrow()
         {
-            Exception unowned = Assert.Throws<Exception>(() => Inspect("managed-unowned-wait.xml"));
-            Assert.Equal("How can we wait on " + 0x9000 + " when it is not owned?", unowned.Message);
-
             Assert.Throws<ArgumentException>(() => Inspect("managed-two-waits.xml"));
         }
     }
