@@ -3,40 +3,28 @@ using System;
 partial class Module1 {
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean HasDllMainReason() {
-        Int32 result;
-        // 4294967295 is the all-ones 32-bit value, used here to mean no DllMain reason has been
-        // recorded. Any other value counts as present.
-        if (__native_dllmain_reason == 4294967295)
-            result = 0;
-        else
-            result = 1;
-        // Narrowing to a byte and comparing with zero keeps the U1 marshalling contract: true on
-        // the native side is any nonzero byte.
-        return (System.Byte)result != 0;
+        // The all-ones 32-bit value means no DllMain reason has been recorded. Any other value
+        // counts as present.
+        return __native_dllmain_reason != UInt32.MaxValue;
     }
 
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean IsProcessAttach() {
         // Reason 1 is compared here, so only that exact value yields true.
-        return (System.Byte)(__native_dllmain_reason == 1 ? 1 : 0) != 0;
+        return __native_dllmain_reason == 1;
     }
 
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean IsProcessDetach() {
         // Reason 0 is compared here, so only that exact value yields true.
-        return (System.Byte)(__native_dllmain_reason == 0 ? 1 : 0) != 0;
+        return __native_dllmain_reason == 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean HasVcclritReason() {
-        Int32 result;
-        // Uses the same all-ones sentinel as the DllMain reason. A value of 4294967295 means no
-        // vcclrit reason is recorded.
-        if (__native_vcclrit_reason == 4294967295)
-            result = 0;
-        else
-            result = 1;
-        return (System.Byte)result != 0;
+        // Uses the same all-ones sentinel as the DllMain reason: it means no vcclrit reason is
+        // recorded.
+        return __native_vcclrit_reason != UInt32.MaxValue;
     }
 
     /// <summary>
@@ -45,47 +33,28 @@ partial class Module1 {
     /// </summary>
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean IsOtherModuleState() {
-        Int32 hasDllMainReason;
-        if (__native_dllmain_reason == 4294967295)
-            hasDllMainReason = 0;
-        else
-            hasDllMainReason = 1;
         // Having no DllMain reason at all short-circuits to true before the vcclrit reason is
         // consulted.
-        if ((System.Byte)hasDllMainReason == 0)
+        if (__native_dllmain_reason == UInt32.MaxValue)
             return true;
-        Int32 hasVcclritReason;
-        if (__native_vcclrit_reason == 4294967295)
-            hasVcclritReason = 0;
-        else
-            hasVcclritReason = 1;
-        if ((System.Byte)hasVcclritReason != 0)
+        if (__native_vcclrit_reason != UInt32.MaxValue)
             return true;
-        Int32 result;
         // A recorded reason of 1 or 0 is handled by IsProcessAttach or IsProcessDetach, so only
         // other reason values reach true here.
-        if ((System.Byte)(__native_dllmain_reason == 1 ? 1 : 0) == 0 && (System.Byte)(__native_dllmain_reason == 0 ? 1 : 0) == 0)
-            result = 1;
-        else
-            result = 0;
-        return (System.Byte)result != 0;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     unsafe internal static Int32 NoOpCallback(void* cookie) {
         // The callback does no work and always returns 0. The KeepAlive call on a boxed constant
         // has no observable effect.
-        System.GC.KeepAlive(2147483647);
+        System.GC.KeepAlive(Int32.MaxValue);
         return 0;
     }
 
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean ShouldRunExitCleanup() {
-        Int32 result;
-        if ((IsOtherModuleState() && !managedInitialized || IsProcessDetach() && !nativeInitialized) && (Int32)__native_startup_state == 0)
-            result = 1;
-        else
-            result = 0;
-        return (System.Byte)result != 0;
+        return (IsOtherModuleState() && !managedInitialized || IsProcessDetach() && !nativeInitialized) &&
+               __native_startup_state == __enative_startup_state.__uninitialized;
     }
     
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -166,7 +135,7 @@ partial class Module1 {
             // drops moduleLoadCount to zero completes the module unload.
             System.Boolean isLast = (System.Threading.Interlocked.Decrement(ref moduleLoadCount) == 0);
             _app_exit_callback();
-            if ((System.Byte)(isLast ? 1 : 0) != 0)
+            if (isLast)
                 CompleteModuleUnload();
         }
     }
@@ -177,7 +146,7 @@ partial class Module1 {
         try {
             System.Boolean isLast = (System.Threading.Interlocked.Decrement(ref moduleLoadCount) == 0);
             InvokeAppExitCallback();
-            if ((System.Byte)(isLast ? 1 : 0) != 0)
+            if (isLast)
                 CompleteModuleUnload();
         }
         catch (System.Exception ex) {
@@ -322,8 +291,8 @@ partial class Module1 {
         ReleaseFacetNodeMembers(node);
         // Bit 1 of flags requests that the node's own memory be freed as well as its members.
         if ((flags & 1) != 0)
-            delete((void*)node);
-        return (void*)node;
+            delete(node);
+        return node;
     }
 
     unsafe internal static void AddFacet(std.locale.facet* facet) {
@@ -352,10 +321,9 @@ partial class Module1 {
         }
         finally {
             if (!flag)
-                delete((void*)node);
+                delete(node);
         }
         facetListHead = head;
-        return;
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -367,7 +335,7 @@ partial class Module1 {
     unsafe internal static System.ValueType GetSyncObject() {
         if (fiberPointer != null) {
             System.IntPtr handle = new System.IntPtr(fiberPointer);
-            return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(handle);
+            return System.Runtime.InteropServices.GCHandle.FromIntPtr(handle);
         }
         else
             return null;
@@ -384,12 +352,7 @@ partial class Module1 {
     [System.Diagnostics.DebuggerStepThroughAttribute]
     [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static System.Boolean HasLockObject() {
-        Int32 result;
-        if (GetLockObject() == null)
-            result = 0;
-        else
-            result = 1;
-        return (System.Byte)result != 0;
+        return GetLockObject() != null;
     }
 
     /// <summary>
@@ -468,9 +431,8 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     unsafe internal static int _initatexit_m() {
-        System.Boolean flag = true;
         Int32 ret_value = 0;
-        if (EnsureLockCreated() == flag) {
+        if (EnsureLockCreated()) {
             // AllocHGlobal throws on failure rather than returning zero, so a successful return
             // always yields a usable block.
             System.IntPtr memory = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
@@ -484,8 +446,7 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     unsafe internal static int _initatexit_app_domain() {
-        System.Boolean flag = true;
-        if (EnsureLockCreated() == flag) {
+        if (EnsureLockCreated()) {
             System.IntPtr memory = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
             __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(memory.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
@@ -516,13 +477,11 @@ partial class Module1 {
     }
 
     unsafe internal static System.UInt32 GetConstantOne(LiveCLRDataTarget* target) {
-        System.UInt32 ret_value = 1;
-        return ret_value;
+        return 1;
     }
 
     unsafe internal static System.UInt32 GetConstantZero(LiveCLRDataTarget* target) {
-        System.UInt32 ret_value = 0;
-        return ret_value;
+        return 0;
     }
 
     /// <summary>
@@ -531,27 +490,22 @@ partial class Module1 {
     /// returns E_FAIL.
     /// </summary>
     unsafe internal static Int32 GetMachineType(LiveCLRDataTarget* target, System.UInt32* machineType) {
-        System.String envVar = null;
-        envVar = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+        System.String envVar = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
         Int32 ret_value = 0;
         if (envVar == "x86")
             *(Int32*)machineType = 0x14c;
         else if (envVar == "AMD64")
             *(Int32*)machineType = 0x8664;
-        else {
-            System.String architecture = envVar;
-            if (architecture == "IA64")
-                *(Int32*)machineType = 0x200;
-            else
-                ret_value = -2147467259;
-        }
+        else if (envVar == "IA64")
+            *(Int32*)machineType = 0x200;
+        else
+            ret_value = -2147467259;
         return ret_value;
     }
 
     unsafe internal static Int32 GetPointerSize(LiveCLRDataTarget* target, System.UInt32* pointerSize) {
         *(Int32*)pointerSize = 4;
-        Int32 ret_value = 0;
-        return ret_value;
+        return 0;
     }
 
     /// <summary>
@@ -559,31 +513,16 @@ partial class Module1 {
     /// name, so either form finds the module. The comparison is ordinal and case-sensitive.
     /// </summary>
     unsafe internal static Int32 GetModuleBaseAddress(LiveCLRDataTarget* target, System.Char* imagePath, System.UInt64* baseAddress) {
-        System.Collections.IEnumerator enumerator = null;
-        System.Diagnostics.ProcessModule processModule = null;
-        System.IO.FileInfo fileInfo = null;
-        System.String fileName = null;
-        fileName = new System.String(imagePath);
+        System.String fileName = new System.String(imagePath);
         // The process object lives in a GC handle slot at offset 4 of the data target, after its
         // leading pointer.
         System.Diagnostics.Process process = GetProcessTarget((ProcessHandleSlot*)((byte*)target + 4));
-        enumerator = process.Modules.GetEnumerator();
-        try {
-            while (enumerator.MoveNext()) {
-                processModule = (System.Diagnostics.ProcessModule)enumerator.Current;
-                fileInfo = new System.IO.FileInfo(processModule.FileName);
-                if (fileInfo.FullName == fileName || fileInfo.Name == fileName) {
-                    System.IntPtr moduleBase = processModule.BaseAddress;
-                    *(Int64*)baseAddress = moduleBase.ToInt64();
-                    Int32 ret_value = 0;
-                    return ret_value;
-                }
+        foreach (System.Diagnostics.ProcessModule processModule in process.Modules) {
+            System.IO.FileInfo fileInfo = new System.IO.FileInfo(processModule.FileName);
+            if (fileInfo.FullName == fileName || fileInfo.Name == fileName) {
+                *(Int64*)baseAddress = processModule.BaseAddress.ToInt64();
+                return 0;
             }
-        }
-        finally {
-            System.IDisposable disposable = (System.Object)enumerator as System.IDisposable;
-            if (disposable != null)
-                disposable.Dispose();
         }
         // E_INVALIDARG signals that no loaded module matched the requested name.
         return -2147024809;
@@ -591,34 +530,28 @@ partial class Module1 {
 
     unsafe internal static Int32 ReadVirtualMemory(LiveCLRDataTarget* target, System.UInt64 address, System.Byte* buffer, System.UInt32 bytesRequested, System.UInt32* bytesWritten) {
         // E_NOTIMPL. Memory reads are not served by this target.
-        Int32 ret_value = -2147467263;
-        return ret_value;
+        return -2147467263;
     }
 
     unsafe internal static Int32 GetThreadRegister(LiveCLRDataTarget* target, System.UInt32 threadID, System.UInt32 index, System.UInt64* value) {
-        Int32 ret_value = -2147467263;
-        return ret_value;
+        return -2147467263;
     }
 
     unsafe internal static Int32 SetThreadRegister(LiveCLRDataTarget* target, System.UInt32 threadID, System.UInt32 index, System.UInt64 value) {
-        Int32 ret_value = -2147467263;
-        return ret_value;
+        return -2147467263;
     }
 
     unsafe internal static Int32 GetCurrentThreadIdentifier(LiveCLRDataTarget* target, System.UInt32* threadID) {
-        Int32 ret_value = -2147467263;
-        return ret_value;
+        return -2147467263;
     }
 
     unsafe internal static Int32 GetThreadContext(LiveCLRDataTarget* target, System.UInt32 threadID, System.UInt32 contextSize, System.Byte* context) {
-        Int32 ret_value = -2147467263;
-        return ret_value;
+        return -2147467263;
     }
 
     unsafe internal static Int32 ProcessRequest(LiveCLRDataTarget* target, System.UInt32 reqCode, System.UInt32 inBufferSize, System.Byte* inBuffer, System.UInt32 outBufferSize, System.Byte* outBuffer) {
         // Every request code is rejected with E_INVALIDARG.
-        Int32 ret_value = -2147024809;
-        return ret_value;
+        return -2147024809;
     }
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
@@ -639,29 +572,23 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     unsafe internal static ProcessHandleSlot* SetProcessTarget(ProcessHandleSlot* slot, System.Diagnostics.Process process) {
-        ProcessHandleSlot* ret_value = default(ProcessHandleSlot*);
         System.IntPtr handle = new System.IntPtr(*(Int32*)slot);
         System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)handle;
         gcHandle.Target = process;
-        ret_value = slot;
-        return ret_value;
+        return slot;
     }
 
     unsafe internal static System.Diagnostics.Process GetProcessTarget(ProcessHandleSlot* slot) {
-        System.Diagnostics.Process ret_value = default(System.Diagnostics.Process);
         System.IntPtr handle = new System.IntPtr(*(Int32*)slot);
         System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)handle;
-        ret_value = (System.Diagnostics.Process)gcHandle.Target;
-        return ret_value;
+        return (System.Diagnostics.Process)gcHandle.Target;
     }
 
     unsafe internal static void* DestroyDataTarget(LiveCLRDataTarget* target, System.UInt32 flags) {
         DisposeDataTargetMembers(target);
         // Bit 1 of flags also frees the target's own memory after disposing its members.
         if ((flags & 1) != 0)
-            delete((void*)target);
-        void* ret_value = default(void*);
-        ret_value = (void*)target;
-        return ret_value;
+            delete(target);
+        return target;
     }
 }
