@@ -67,26 +67,26 @@ partial class Module1 {
     }
 
     internal static void ResetExitGuard() {
-        exitCode = 0;
+        exitGuard = 0;
     }
 
     internal static void ClearPendingFlag() {
         isCancelled = false;
     }
 
-    internal static void ResetFirstProgress() {
+    internal static void ResetTertiaryState() {
         tertiaryState = default(CrtImplementationDetails.Progress.State);
     }
 
-    internal static void ResetSecondProgress() {
+    internal static void ResetSecondaryState() {
         secondaryState = default(CrtImplementationDetails.Progress.State);
     }
 
-    internal static void ResetThirdProgress() {
+    internal static void ResetFinalState() {
         finalState = default(CrtImplementationDetails.Progress.State);
     }
 
-    internal static void ResetFourthProgress() {
+    internal static void ResetPrimaryState() {
         primaryState = default(CrtImplementationDetails.Progress.State);
     }
 
@@ -130,7 +130,7 @@ partial class Module1 {
     [System.Runtime.ConstrainedExecution.ReliabilityContractAttribute(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
     [System.Runtime.ConstrainedExecution.PrePrepareMethodAttribute]
     internal static void OnAppDomainUnload(System.Object source, System.EventArgs arguments) {
-        if (retryCount != 0 && System.Threading.Interlocked.Exchange(ref exitCode, 1) == 0) {
+        if (retryCount != 0 && System.Threading.Interlocked.Exchange(ref exitGuard, 1) == 0) {
             // The decrement result is captured before the callback runs, so only the caller that
             // drops moduleLoadCount to zero completes the module unload.
             System.Boolean isLast = (System.Threading.Interlocked.Decrement(ref moduleLoadCount) == 0);
@@ -333,8 +333,8 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     unsafe internal static System.ValueType GetSyncObject() {
-        if (fiberPointer != null) {
-            System.IntPtr handle = new System.IntPtr(fiberPointer);
+        if (lockObjectHandle != null) {
+            System.IntPtr handle = new System.IntPtr(lockObjectHandle);
             return System.Runtime.InteropServices.GCHandle.FromIntPtr(handle);
         }
         else
@@ -343,9 +343,9 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     unsafe internal static void SetSyncObject(System.Object value) {
-        // The fiber pointer is cleared before the new lock object is stored, so GetSyncObject does
-        // not return a handle to an older object.
-        fiberPointer = 0;
+        // The lock object handle is cleared before the new lock object is stored, so GetSyncObject
+        // does not return a handle to an older object.
+        lockObjectHandle = 0;
         StoreLockObject(value);
     }
 
@@ -363,19 +363,19 @@ partial class Module1 {
     unsafe internal static void EnterLockScope() {
         if (!HasLockObject()) {
             System.Object obj = new System.Object();
-            fiberPointer = 0;
+            lockObjectHandle = 0;
             StoreLockObject(obj);
-            fiberCount = 0;
+            lockScopeCount = 0;
         }
-        fiberCount = fiberCount + 1;
+        lockScopeCount = lockScopeCount + 1;
     }
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     internal static void ExitLockScope() {
         // Leaving when the count is at zero drives it negative. Enter and exit calls must be
         // paired.
-        fiberCount = fiberCount - 1;
-        if (fiberCount == 0)
+        lockScopeCount = lockScopeCount - 1;
+        if (lockScopeCount == 0)
             DestroyLockObject();
     }
 
@@ -424,8 +424,8 @@ partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThroughAttribute]
     internal static void ReleaseLockScope() {
-        fiberCount = fiberCount - 1;
-        if (fiberCount == 0)
+        lockScopeCount = lockScopeCount - 1;
+        if (lockScopeCount == 0)
             DestroyLockObject();
     }
 

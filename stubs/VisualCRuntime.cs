@@ -14,10 +14,10 @@ partial class Module1 {
     internal static bool isCancelled;
     internal static __enative_startup_state __native_startup_state;
     internal static int retryCount;
-    internal static int exitCode;
+    internal static int exitGuard;
     internal static int moduleLoadCount;
-    internal static int fiberPointer;
-    internal static int fiberCount;
+    internal static int lockObjectHandle;
+    internal static int lockScopeCount;
     internal static int exitListCapacity;
     internal static int __exit_list_size_app_domain;
     internal static CrtImplementationDetails.Progress.State primaryState;
