@@ -114,7 +114,7 @@ namespace UnmanagedInspector
                 objectAddress = oe->_address;
                 
                 name = new string(oe->_name);
-                wo = new WaitObject((Int64)oe->_address, oe->_type, oe->_size, oe->_signalState, name);
+                wo = new WaitObject(oe->_address, oe->_type, oe->_size, oe->_signalState, name);
                 
                 tsm.r_objectMap[objectAddress] = wo;
 
@@ -181,11 +181,11 @@ namespace UnmanagedInspector
                 pOwnedHandleEntry = pOwnedHandleIter + (cent);
             
                 Int64 address = pOwnedHandleEntry->_object;
-                Int64 threadId = (Int64)pOwnedHandleEntry->_handle;
+                Int64 threadId = pOwnedHandleEntry->_handle;
             
                 // In this buffer the object field carries the thread address and the handle field
                 // carries the thread id.
-                tsm.AddThreadId((Int64)address, threadId);
+                tsm.AddThreadId(address, threadId);
 
                 ++cent;
                 if (cent == HANDLE_BLOCK_SIZE)
@@ -205,12 +205,12 @@ namespace UnmanagedInspector
                 pw = pWaitBlockEntry + cent;
 
                 Int64 waitBlockAddress = pw->_waitBlockAddress;
-                Int64 objectAddressw = pw->_objectAddress;
-                Int64 threadAddressw = pw->_threadAddress;
+                objectAddress = pw->_objectAddress;
+                threadAddress = pw->_threadAddress;
                 Int16 waitKey = pw->_waitKey;
                 WaitType waitType = (WaitType)pw->_waitType;
                 
-                wbo = new WaitBlock((Int64)waitBlockAddress, (Int64)objectAddressw, (Int64)threadAddressw, waitKey, waitType);
+                wbo = new WaitBlock(waitBlockAddress, objectAddress, threadAddress, waitKey, waitType);
 
                 tsm.r_waitBlockMap[waitBlockAddress] = wbo;
 
@@ -221,10 +221,6 @@ namespace UnmanagedInspector
                     cent = 0;
                 }
             }
-
-
-            return;
-
         }
 
         /// <summary>
@@ -256,7 +252,7 @@ namespace UnmanagedInspector
             HandleEntry *pHandleEntry;
             HandleBuffer *hb;
             int handle;
-            byte enteringPreemptiveHaveLock;
+            bool waitAll;
 
             ThreadStack threadStack = null;
 
@@ -264,26 +260,26 @@ namespace UnmanagedInspector
 
             // Yields -1 when the thread id is not mapped, so the snapshot's thread buffer must be
             // processed first.
-            Int64 threadAddress3 = tsm.GetThreadAddress((UInt32)debugStackTrace->_threadId);
+            Int64 threadAddress = tsm.GetThreadAddress((UInt32)debugStackTrace->_threadId);
 
             // Any nonzero wait reason sets the waitAll flag passed to the thread stack.
             if (debugStackTrace->_waitingOn != 0)
             {
-                enteringPreemptiveHaveLock = (byte)1;
+                waitAll = true;
             }
             else 
             { 
-                enteringPreemptiveHaveLock = (byte)0;
+                waitAll = false;
             }
 
             threadStack = tsm.AddThreadStack(
                 waitingOn, 
                 debugStackTrace->_debugThreadId, 
                 debugStackTrace->_threadId,
-                threadAddress3,
+                threadAddress,
                 debugStackTrace->_criticalSection,
                 debugStackTrace->_timeout,
-                (byte)enteringPreemptiveHaveLock == 1);
+                waitAll);
 
             hitert = &debugStackTrace->_ownedHandleSpace;
             pHandleIter = (HandleEntry *)hitert;
@@ -293,15 +289,15 @@ namespace UnmanagedInspector
             {
                 pHandleEntry = pHandleIter + (cent);
 
-                Int64 objectAddress3 = (Int64)pHandleEntry->_object;
+                Int64 owningThreadId = pHandleEntry->_object;
                 handle = pHandleEntry->_handle;
                 
-                Int64 objectAddress4 = 0;
-                if (tsm.r_handleToObjectMap.TryGetValue(handle, out objectAddress4))
+                Int64 objectAddress = 0;
+                if (tsm.r_handleToObjectMap.TryGetValue(handle, out objectAddress))
                 {
                     // Ownership needs the handle map from the snapshot; handles missing from it
                     // are skipped.
-                    tsm.r_ownedObjectToThreadIdMap[(Int64)objectAddress4] = (Int32)objectAddress3;
+                    tsm.r_ownedObjectToThreadIdMap[objectAddress] = (Int32)owningThreadId;
                 }
                 // else weird but can happen
 
