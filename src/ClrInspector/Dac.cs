@@ -37,9 +37,7 @@ namespace ClrInspector
         /// </summary>
         public ThreadStackManager ConstructThreadStacks()
         {
-            ThreadStackManager tsm = null;
-
-            tsm = new ThreadStackManager();
+            ThreadStackManager tsm = new ThreadStackManager();
 
             tsm.CreateThreadStacks();
 

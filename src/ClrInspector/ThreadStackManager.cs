@@ -103,11 +103,8 @@ namespace ClrInspector
         /// </summary>
         internal void DetectDeadLocks()
         {
-            ThreadStack ts = null;
-
-            foreach (ThreadStack tsx in r_ThreadStacks) 
+            foreach (ThreadStack ts in r_ThreadStacks) 
             {
-                ts = tsx;
                 foreach (UInt64 @object in ts.r_SyncBlockObjectsOwned)
                 {
                     if (r_processedOwnedObjects.ContainsKey(@object) == false)
@@ -183,14 +180,10 @@ namespace ClrInspector
 
         void AddDeadLock(DeadLock deadLock)
         {
-            DeadLockItem dli = null;
-
             r_DeadLocks.Add(deadLock);
 
-            foreach (DeadLockItem dlix in deadLock.r_items) 
+            foreach (DeadLockItem dli in deadLock.r_items) 
             {
-                dli = dlix;
-
                 // Add throws if the same object is recorded twice, which relies on DetectDeadLocks
                 // skipping processed objects.
                 r_processedOwnedObjects.Add(dli.r_objectOwned, dli.r_objectOwned);

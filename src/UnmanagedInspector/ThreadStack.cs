@@ -163,9 +163,7 @@ namespace UnmanagedInspector
                                     long frameOffset, long stackOffset, long returnOffset, long functTableEntry, long[] @params, long[] reserved,
                                     int frameNumber, bool isVirtual)
         {
-            ThreadStackFrame tsf = null;
-
-            tsf = new ThreadStackFrame(functionName, fileName, lineNumber, instructionOffset, frameOffset,
+            ThreadStackFrame tsf = new ThreadStackFrame(functionName, fileName, lineNumber, instructionOffset, frameOffset,
                                         stackOffset, returnOffset, functTableEntry, @params, reserved, frameNumber, isVirtual);
             r_frames.Add(tsf);
             return tsf;

@@ -217,9 +217,7 @@ namespace UnmanagedInspector
             Int32 timeout,
             bool waitAll)
         {
-            ThreadStack ts = null;
-
-            ts = new ThreadStack(
+            ThreadStack ts = new ThreadStack(
                 this, 
                 waitingOn, 
                 debugThreadId, 
@@ -528,9 +526,7 @@ namespace UnmanagedInspector
         /// </summary>
         private static WaitDeadLock CreateDeadLockFromChain(Stack<WaitDeadLockItem> dliStack)
         {
-            WaitDeadLock deadLock = null;
-
-            deadLock = new WaitDeadLock();
+            WaitDeadLock deadLock = new WaitDeadLock();
 
             foreach (WaitDeadLockItem dli in dliStack)
             {
