@@ -152,9 +152,6 @@ partial class Module1 {
         catch (System.Exception ex) {
             ThrowUnloadFailure(innerException, ex);
         }
-        catch {
-            ThrowUnloadFailure(innerException, null);
-        }
     }
 
     [System.Runtime.ConstrainedExecution.ReliabilityContractAttribute(System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState, System.Runtime.ConstrainedExecution.Cer.Success)]
@@ -167,7 +164,7 @@ partial class Module1 {
             System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
             // The increment is placed in a finally so a thread abort cannot fall between the
             // increment and setting flag. That keeps the count and the flag consistent for the
-            // catch blocks.
+            // catch block.
             try {}
             finally {
                 System.Threading.Interlocked.Increment(ref moduleLoadCount);
@@ -181,11 +178,6 @@ partial class Module1 {
             // Reports whatever message the last stage stored in the handle slot. A failing stage
             // therefore names itself if it set a message before throwing.
             ThrowLoadFailure(GetHandleMessage((HandleSlot*)languageSupport), ex);
-        }
-        catch {
-            if (flag)
-                ReleaseAfterFailure(languageSupport, null);
-            ThrowLoadFailure(GetHandleMessage((HandleSlot*)languageSupport), null);
         }
     }
 
